@@ -5,5 +5,6 @@ using System.Threading;
 using Devices;
 
 var gateway = new IoTGateway(args.Length > 0 ? int.Parse(args[0]) : 8000);
-Console.WriteLine($"IoT网关替身：127.0.0.1:{gateway.Port}");
+var plc = new Plc(args.Length > 1 ? int.Parse(args[1]) : 8001);
+Console.WriteLine($"IoT网关替身：127.0.0.1:{gateway.Port}，PLC替身：127.0.0.1:{plc.Port}");
 Thread.Sleep(Timeout.Infinite);

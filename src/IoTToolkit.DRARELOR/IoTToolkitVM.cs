@@ -336,6 +336,16 @@ namespace IoTToolkit.DRARELOR
         {
             PLCCommunicator.OnMessageReveived(args.Data);
         }
+
+        private void ConnectCommunicator()
+        {
+            if (PLCCommunicator != null)
+                return;
+            PLCClient = new SockSer(Config.PLCSocketConfig.IP, Config.PLCSocketConfig.Port);
+            PLCClient.MessageReceived += UDPClient_MessageReceived;
+            PLCClient.Connect();
+            PLCCommunicator = new UpperCommunicator(PLCClient.Send);
+        }
         
         
         
