@@ -37,6 +37,7 @@ namespace IoTToolkit
         readonly SynchronizationContext context = SynchronizationContext.Current;
         TcpClient client;
         StreamWriter writer;
+        readonly object requestLock = new object();
         TaskCompletionSource<IoTParameter> reply;
 
         public int DefaultTimeout { get; set; } = 1000;
@@ -62,21 +63,27 @@ namespace IoTToolkit
             own?.Close();
         }
 
-        public IoTParameter ReadParameter(ushort stationNo) => Request(new IoTMessage { Cmd = "ReadParameter", StationNo = stationNo });
-        public IoTParameter WriteParameter(IoTParameter parameter) => Request(new IoTMessage { Cmd = "WriteParameter", Parameter = parameter });
+        public IoTParameter ReadParameter(ushort stationNo) => Request(new IoTMessage { Cmd = "ReadParameter", StationNo = stationNo }, stationNo);
+        public IoTParameter WriteParameter(IoTParameter parameter) => Request(new IoTMessage { Cmd = "WriteParameter", Parameter = parameter }, parameter.StationNo);
         public void StartStop(int? stationNo, bool start, SpeedType speed) =>
             Send(new IoTMessage { Cmd = "StartStop", StationNo = stationNo, Start = start, Speed = speed });
         public void Reset() => Send(new IoTMessage { Cmd = "Reset" });
         public void EStop() => Send(new IoTMessage { Cmd = "EStop" });
         public void BlockDisableChanged(bool disable) => Send(new IoTMessage { Cmd = "BlockDisable", Disable = disable });
 
-        IoTParameter Request(IoTMessage message)
+        /// <summary>
+        /// 一次只等一个回复；只收所请求站号（AsyncState）的回复，超时后才到的别站回复不会被当成本次的
+        /// </summary>
+        IoTParameter Request(IoTMessage message, ushort stationNo)
         {
-            var waiting = reply = new TaskCompletionSource<IoTParameter>(TaskCreationOptions.RunContinuationsAsynchronously);
-            Send(message);
-            if (!waiting.Task.Wait(DefaultTimeout))
-                throw new TimeoutException($"等待IoT模块的回复超时（{DefaultTimeout}毫秒）");
-            return waiting.Task.Result;
+            lock (requestLock)
+            {
+                var waiting = reply = new TaskCompletionSource<IoTParameter>(stationNo, TaskCreationOptions.RunContinuationsAsynchronously);
+                Send(message);
+                if (!waiting.Task.Wait(DefaultTimeout))
+                    throw new TimeoutException($"等待IoT模块的回复超时（{DefaultTimeout}毫秒）");
+                return waiting.Task.Result;
+            }
         }
 
         void Send(IoTMessage message)
@@ -109,7 +116,11 @@ namespace IoTToolkit
             {
                 var message = IoTMessage.Parse(line);
                 if (message.Cmd == "Parameter")
-                    reply?.TrySetResult(message.Parameter);
+                {
+                    var waiting = reply;
+                    if (Equals(waiting?.Task.AsyncState, message.Parameter?.StationNo))
+                        waiting.TrySetResult(message.Parameter);
+                }
                 else if (message.Cmd == "State")
                     Raise(StateReceived, new StateReceivedEventArgs(message.State));
                 else

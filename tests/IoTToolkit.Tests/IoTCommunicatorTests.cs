@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Devices;
 using IoTToolkit;
 using Xunit;
@@ -53,6 +55,31 @@ namespace IoTToolkit.Tests
             var watch = Stopwatch.StartNew();
             Assert.Throws<TimeoutException>(() => communicator.ReadParameter(9));
             Assert.InRange(watch.ElapsedMilliseconds, 250, 2000);
+
+            // 超时后才到的回复不算作下一个请求的回复
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            communicator = Connect(((IPEndPoint)listener.LocalEndpoint).Port, 300);
+            using var module = listener.AcceptTcpClient();
+            var reader = new StreamReader(module.GetStream());
+            var writer = new StreamWriter(module.GetStream()) { AutoFlush = true };
+            Assert.Throws<TimeoutException>(() => communicator.ReadParameter(1));
+            var read = Task.Run(() => communicator.ReadParameter(2));
+            reader.ReadLine();
+            reader.ReadLine();
+            foreach (ushort no in new ushort[] { 1, 2 })
+                writer.WriteLine(new IoTMessage { Cmd = "Parameter", Parameter = new IoTParameter { StationNo = no } });
+            Assert.Equal(2, read.Result.StationNo);
+
+            // 两个线程同时请求，各得各站的回复
+            var reads = new ushort[] { 3, 4 }.Select(no => Task.Factory.StartNew(() => communicator.ReadParameter(no), TaskCreationOptions.LongRunning)).ToArray();
+            for (int i = 0; i < 2; i++)
+            {
+                var asked = IoTMessage.Parse(reader.ReadLine());
+                Thread.Sleep(100);
+                writer.WriteLine(new IoTMessage { Cmd = "Parameter", Parameter = new IoTParameter { StationNo = (ushort)asked.StationNo } });
+            }
+            Assert.Equal(new[] { 3, 4 }, reads.Select(r => (int)r.Result.StationNo).Order());
         }
 
         [Fact]
