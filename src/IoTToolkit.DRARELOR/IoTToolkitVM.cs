@@ -8,9 +8,9 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Windows;
 using Utilities;
+using Utilities.Network;
 using Utilities.Windows;
 using Msgbox = System.Windows.MessageBox;
-using SockSer = Utilities.Network.SocketClient;
 using WMsgbox = HandyControl.Controls.MessageBox;
 
 namespace IoTToolkit.DRARELOR
@@ -55,7 +55,7 @@ namespace IoTToolkit.DRARELOR
         }
 
 
-        SockSer PLCClient;
+        SocketClient PLCClient;
 
 
         public IoTToolkitConfig Config { get; set; }
@@ -341,7 +341,7 @@ namespace IoTToolkit.DRARELOR
         {
             if (PLCCommunicator != null)
                 return;
-            PLCClient = new SockSer(Config.PLCSocketConfig.IP, Config.PLCSocketConfig.Port);
+            PLCClient = new SocketClient(Config.PLCSocketConfig.IP, Config.PLCSocketConfig.Port);
             PLCClient.MessageReceived += UDPClient_MessageReceived;
             PLCClient.Connect();
             PLCCommunicator = new UpperCommunicator(PLCClient.Send);
