@@ -103,9 +103,9 @@ namespace IoTToolkit.DRARELOR
                 if (Config.ClearPreviousState)
                 {
                     ConveyorIOTStateItems.Clear();
-                    foreach (IoTStateItem f in e.State.Items)
+                    foreach (IoTStateItem item in e.State.Items)
                     {
-                        foreach (var conveyor in f.ConveyorIOTStateList)
+                        foreach (var conveyor in item.ConveyorIOTStateList)
                         {
                             ConveyorIOTStateItems.Add(conveyor);
                         }
@@ -118,9 +118,9 @@ namespace IoTToolkit.DRARELOR
                         if (ConveyorIOTStateItems.Where(si => si.StationNo == item.StationNo).Count() > 0)
                         {
                             List<ConveyorIOTState> conveyorIOTStates = new List<ConveyorIOTState>();
-                            foreach (var siport in ConveyorIOTStateItems.Where(si => si.StationNo == item.StationNo))
+                            foreach (var state in ConveyorIOTStateItems.Where(si => si.StationNo == item.StationNo))
                             {
-                                conveyorIOTStates.Add(siport);
+                                conveyorIOTStates.Add(state);
                             }
                             foreach (var s in conveyorIOTStates)
                             {
