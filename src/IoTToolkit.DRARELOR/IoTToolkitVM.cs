@@ -450,41 +450,41 @@ namespace IoTToolkit.DRARELOR
                 return;
             }
 
-            var referenceConveyor = Config.Automation.ReferencedConveyorID - 1;
+            var referenceConveyorIndex = Config.Automation.ReferencedConveyorID - 1;
             foreach (var conveyor in CurrentParam.ConveyorBeltParaList)
             {
                 //跳过参考模块自身
                 if (CurrentParam.ConveyorBeltParaList.IndexOf(conveyor) != Config.Automation.ReferencedConveyorID - 1)
                 {
                     if (Config.Automation.SetFunctionSwitch)
-                        conveyor.FuncSelectSwitch = CurrentParam.ConveyorBeltParaList[referenceConveyor].FuncSelectSwitch;
+                        conveyor.FuncSelectSwitch = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FuncSelectSwitch;
                     if (Config.Automation.SetSpeed)
                     {
-                        conveyor.FirstSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].FirstSpeedTarget;
-                        conveyor.SecondSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].SecondSpeedTarget;
-                        conveyor.ThirdSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].ThirdSpeedTarget;
-                        conveyor.FourthSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].FourthSpeedTarget;
-                        conveyor.FifthSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].FifthSpeedTarget;
-                        conveyor.DormancySpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyor].DormancySpeedTarget;
+                        conveyor.FirstSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FirstSpeedTarget;
+                        conveyor.SecondSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].SecondSpeedTarget;
+                        conveyor.ThirdSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].ThirdSpeedTarget;
+                        conveyor.FourthSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FourthSpeedTarget;
+                        conveyor.FifthSpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FifthSpeedTarget;
+                        conveyor.DormancySpeedTarget = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].DormancySpeedTarget;
                     }
                     if (Config.Automation.SetFrequency)
                     {
-                        conveyor.FirstSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].FirstSpeedFrequency;
-                        conveyor.SecondSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].SecondSpeedFrequency;
-                        conveyor.ThirdSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].ThirdSpeedFrequency;
-                        conveyor.FourthSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].FourthSpeedFrequency;
-                        conveyor.FifthSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].FifthSpeedFrequency;
-                        conveyor.DormancySpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyor].DormancySpeedFrequency;
+                        conveyor.FirstSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FirstSpeedFrequency;
+                        conveyor.SecondSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].SecondSpeedFrequency;
+                        conveyor.ThirdSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].ThirdSpeedFrequency;
+                        conveyor.FourthSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FourthSpeedFrequency;
+                        conveyor.FifthSpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].FifthSpeedFrequency;
+                        conveyor.DormancySpeedFrequency = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].DormancySpeedFrequency;
                     }
                     if (Config.Automation.SetStartStopDelay)
                     {
-                        conveyor.StartDelayTime = CurrentParam.ConveyorBeltParaList[referenceConveyor].StartDelayTime;
-                        conveyor.StopDelayTime = CurrentParam.ConveyorBeltParaList[referenceConveyor].StopDelayTime;
+                        conveyor.StartDelayTime = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].StartDelayTime;
+                        conveyor.StopDelayTime = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].StopDelayTime;
                     }
                     if (Config.Automation.SetBlockCheckTime)
-                        conveyor.BlockCheckTime = CurrentParam.ConveyorBeltParaList[referenceConveyor].BlockCheckTime;
+                        conveyor.BlockCheckTime = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].BlockCheckTime;
                     if (Config.Automation.SetDormancyCheckTime)
-                        conveyor.DormancyCheckTime = CurrentParam.ConveyorBeltParaList[referenceConveyor].DormancyCheckTime;
+                        conveyor.DormancyCheckTime = CurrentParam.ConveyorBeltParaList[referenceConveyorIndex].DormancyCheckTime;
                 }
             }
         }
